@@ -198,9 +198,10 @@ namespace calvirel
             MethodInfo mi = obj.GetType().GetMethod(".");
             Console.Write("flag: ");
             var str = Console.ReadLine();
+            // ReadLine gives null when standard input ends with no line; that is refused too.
             // The length and the "DH{" ... "}" checks run before the emitted routine, whose
             // indexing depends on exactly 32 characters.
-            if (str.Length != 32)
+            if (str == null || str.Length != 32)
             {
                 Console.WriteLine("wrong :(");
                 return;

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Builds the project, then runs calvirel.exe under mono as a user does: one line on standard
-# input per case, the whole output (stdout and stderr) compared with what is expected.
+# Builds the project, then runs calvirel.exe under mono as a user does: one line (or none) on
+# standard input per case, the whole output (stdout and stderr) compared with what is expected.
 set -u
 cd "$(dirname "$0")/.."
 dotnet build src/calvirel.csproj >/dev/null || { echo "build failed"; exit 1; }
@@ -9,8 +9,11 @@ passed=0
 failed=0
 
 expect() {
-    local name=$1 input=$2 want=$3 got
-    got=$(printf '%s\n' "$input" | mono src/bin/Debug/net48/calvirel.exe 2>&1)
+    check "$1" "$3" "$(printf '%s\n' "$2" | mono src/bin/Debug/net48/calvirel.exe 2>&1)"
+}
+
+check() {
+    local name=$1 want=$2 got=$3
     if [ "$got" = "$want" ]; then
         passed=$((passed + 1))
     else
@@ -25,6 +28,9 @@ expect "framed line refused by the emitted check" "DH{abcdefghijklmnopqrstuvwxyz
 # The length check keeps the emitted method's indexing in range: without it these throw.
 expect "short line" "DH{short}" "flag: wrong :("
 expect "33-character line" "DH{abcdefghijklmnopqrstuvwxyzabc}" "flag: wrong :("
+
+# Standard input that ends with no line: ReadLine gives null, which is refused, not a crash.
+check "no line on standard input" "flag: wrong :(" "$(mono src/bin/Debug/net48/calvirel.exe </dev/null 2>&1)"
 
 echo "$passed passed, $failed failed"
 [ "$failed" -eq 0 ]
