@@ -26,12 +26,12 @@ namespace calvirel
             LocalBuilder local_chars = ilgen.DeclareLocal(typeof(char[]));
             LocalBuilder local_buffer = ilgen.DeclareLocal(typeof(int[]));
             // Declaration order fixes the local slots: 0 chars, 1 buffer, 2 holds the length
-            // (despite the name local_i), 3 is i, 4 is j, 5 the match count, 6 the compare index.
+            // (local_len), 3 is i, 4 is j, 5 the match count, 6 the compare index.
+            LocalBuilder local_len = ilgen.DeclareLocal(typeof(int));
             LocalBuilder local_i = ilgen.DeclareLocal(typeof(int));
             LocalBuilder local_j = ilgen.DeclareLocal(typeof(int));
             LocalBuilder local_count = ilgen.DeclareLocal(typeof(int));
-            LocalBuilder local_count2 = ilgen.DeclareLocal(typeof(int));
-            LocalBuilder local_r = ilgen.DeclareLocal(typeof(int));
+            LocalBuilder local_index = ilgen.DeclareLocal(typeof(int));
 
             var start_copy_target = ilgen.DefineLabel();
             var end_zero = ilgen.DefineLabel();
