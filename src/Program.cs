@@ -33,12 +33,11 @@ namespace calvirel
             LocalBuilder local_count = ilgen.DeclareLocal(typeof(int));
             LocalBuilder local_index = ilgen.DeclareLocal(typeof(int));
 
-            var start_copy_target = ilgen.DefineLabel();
-            var end_zero = ilgen.DefineLabel();
-            var logic_zero = ilgen.DefineLabel();
+            var xor_condition = ilgen.DefineLabel();
+            var xor_body = ilgen.DefineLabel();
+            var sum_body = ilgen.DefineLabel();
             var buffer_check = ilgen.DefineLabel();
             var buffer_checkend = ilgen.DefineLabel();
-            var not_equal = ilgen.DefineLabel();
 
             //char[] chars = s.ToCharArray();
             ilgen.Emit(OpCodes.Ldarg_1);
@@ -58,12 +57,12 @@ namespace calvirel
             //for(int i=0; i<len-1; ++i) {
             ilgen.Emit(OpCodes.Ldc_I4_0);
             ilgen.Emit(OpCodes.Stloc_3);
-            ilgen.Emit(OpCodes.Br, start_copy_target);
+            ilgen.Emit(OpCodes.Br, xor_condition);
 
             // The XOR pass runs forward and in place, so chars[i] is mixed with chars[i + 1]
             // before that element is itself changed; each position therefore uses the original
             // next character, and the last character stays unchanged.
-            ilgen.MarkLabel(end_zero);
+            ilgen.MarkLabel(xor_body);
 
             //chars[i] ^= chars[i + 1];
             ilgen.Emit(OpCodes.Ldloc_0);
@@ -86,13 +85,13 @@ namespace calvirel
             ilgen.Emit(OpCodes.Add);
             ilgen.Emit(OpCodes.Stloc_3);
 
-            ilgen.MarkLabel(start_copy_target);
+            ilgen.MarkLabel(xor_condition);
             ilgen.Emit(OpCodes.Ldloc_3);
             ilgen.Emit(OpCodes.Ldloc_2);
             ilgen.Emit(OpCodes.Ldc_I4_1);
             ilgen.Emit(OpCodes.Sub);
             // A signed compare; with length 0 the bound is -1 and the loop body never runs.
-            ilgen.Emit(OpCodes.Blt, end_zero);
+            ilgen.Emit(OpCodes.Blt, xor_body);
 
             //j = len - 1;
             ilgen.Emit(OpCodes.Ldloc_2);
@@ -106,7 +105,7 @@ namespace calvirel
 
             // The source index (j - 1) & 31 wraps to 31 when j is 0, so the pass reads chars[31];
             // this stays in range only because the caller requires exactly 32 characters.
-            ilgen.MarkLabel(logic_zero);
+            ilgen.MarkLabel(sum_body);
             // buffer[(len - j - 1) & 31] = chars[j] + chars[(j - 1) & 31];
             ilgen.Emit(OpCodes.Ldloc_1);
             // The destination index (len - j - 1) & 31 stores results in reverse order: with len
@@ -139,7 +138,7 @@ namespace calvirel
             ilgen.MarkLabel(forLoop);
             ilgen.Emit(OpCodes.Ldloc_S, 4);
             ilgen.Emit(OpCodes.Ldc_I4_0);
-            ilgen.Emit(OpCodes.Bge, logic_zero);
+            ilgen.Emit(OpCodes.Bge, sum_body);
             //} // end inerloop
 
             // int changeOrNot = 0;
