@@ -141,7 +141,7 @@ namespace calvirel
             ilgen.Emit(OpCodes.Bge, sum_body);
             //} // end inerloop
 
-            // int changeOrNot = 0;
+            // int matches = 0;
             ilgen.Emit(OpCodes.Ldc_I4_0);
             ilgen.Emit(OpCodes.Stloc_S, 5);
             //for (int i = 0; i < len; ++i) {
@@ -161,7 +161,7 @@ namespace calvirel
             ilgen.Emit(OpCodes.Ldloc_S, 6);
             ilgen.Emit(OpCodes.Ldelem_I4);
             ilgen.Emit(OpCodes.Bne_Un, buffer_checkend);
-            //changeOrNot += 1;
+            //matches += 1;
             ilgen.Emit(OpCodes.Ldloc_S, 5);
             ilgen.Emit(OpCodes.Ldc_I4_1);
             ilgen.Emit(OpCodes.Add);
@@ -181,7 +181,7 @@ namespace calvirel
             ilgen.Emit(OpCodes.Blt, buffer_check);
             //}
 
-            // return changeOrNot == len;
+            // return matches == len;
             ilgen.Emit(OpCodes.Ldloc_S, 5);
             ilgen.Emit(OpCodes.Ldloc_2);
             // Ceq leaves 0 or 1 on the stack, which is returned as the bool result.
